@@ -17,15 +17,17 @@ using Xunit;
 public sealed class IntegrityTests : IDisposable
 {
     private readonly string root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+    private readonly string exe;
     private readonly string asar;
     private readonly string manifest;
 
     public IntegrityTests()
     {
+        exe = Path.Combine(root, "vendor", "electron", "electron.exe");
         asar = Path.Combine(root, "vendor", "electron", "resources", "app.asar");
         manifest = Path.Combine(root, "release-integrity.sha256");
         Directory.CreateDirectory(Path.GetDirectoryName(asar));
-        File.WriteAllText(Path.Combine(root, "vendor", "electron", "electron.exe"), "runtime");
+        File.WriteAllText(exe, "runtime");
         File.WriteAllText(asar, "app");
     }
 
@@ -43,9 +45,9 @@ public sealed class IntegrityTests : IDisposable
         {
             using (var sha = SHA256.Create())
             {
-                string exeHash = BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(Path.Combine(root, "vendor", "electron", "electron.exe")))).Replace("-", "");
-                string asarHash = BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(asar))).Replace("-", "");
-                File.WriteAllText(manifest, String.Format(manifestText, exeHash, asarHash, asarHash.Substring(1)), Encoding.GetEncoding("ISO-8859-1"));
+                Func<string, string> hashOf = path => BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(path))).Replace("-", "");
+                string asarHash = hashOf(asar);
+                File.WriteAllText(manifest, String.Format(manifestText, hashOf(exe), asarHash, asarHash.Substring(1)), Encoding.GetEncoding("ISO-8859-1"));
             }
         }
         MethodInfo verify = typeof(Launcher).GetMethod("VerifyIntegrityManifest", BindingFlags.NonPublic | BindingFlags.Static);
