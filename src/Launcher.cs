@@ -37,7 +37,6 @@ internal static class Launcher
 
         string root = AppDomain.CurrentDomain.BaseDirectory;
         string electron = Path.Combine(root, "vendor", "electron", "electron.exe");
-        string appAsar = Path.Combine(root, "vendor", "electron", "resources", "app.asar");
         string manifest = Path.Combine(root, "release-integrity.sha256");
         bool shouldVerifyIntegrity = true;
         if (!File.Exists(electron))
