@@ -160,7 +160,7 @@ internal static class Launcher
                     {
                         byte[] hash = sha.ComputeHash(stream);
                         var builder = new StringBuilder(64);
-                        for (int i = 0; i < hash.Length; i += 1) builder.Append(hash[i].ToString("x2"));
+                        for (int i = 0; i < hash.Length; i++) builder.Append(hash[i].ToString("x2"));
                         if (!String.Equals(builder.ToString(), expected, StringComparison.Ordinal))
                         {
                             return relativePath;
